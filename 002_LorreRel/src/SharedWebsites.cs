@@ -1,0 +1,124 @@
+using log4net;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+
+namespace LorreRel
+{
+    public static class SharedWebsites
+    {
+        private static readonly ILog log =
+            LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
+
+        private static object _lockme = new object();
+        private static HashSet<string> m_sharedWebsites = null;
+        private static Dictionary<string, string> m_sharedWebsitesEx = null;
+        public const string BaseURL = "http://api.filterservice.example/";
+
+        public static HashSet<string> SharedList
+        {
+            get { return m_sharedWebsites; }
+            set { m_sharedWebsites = value; }
+        }
+
+        public static Dictionary<string, string> ActiveWindowList
+        {
+            get { return m_sharedWebsitesEx; }
+            set { m_sharedWebsitesEx = value; }
+        }
+
+        public static void retrieveShared(string accounttoken, string userid)
+
+        {
+            try
+            {
+                string url = String.Format("{0}?shared-sites={1}&uid={2}", BaseURL, accounttoken, userid);
+                WebRequest req = WebRequest.Create(url);
+                req.Timeout = 20000;
+                using (WebResponse response = req.GetResponse())
+                {
+                    using (Stream stream = response.GetResponseStream())
+                    {
+                        using (StreamReader reader = new StreamReader(stream))
+                        {
+                            string s = reader.ReadToEnd();
+                            log.Debug(s);
+                            HashSet<string> policies = JsonConvert.DeserializeObject<HashSet<string>>(s);
+                            lock (_lockme)
+                            {
+                                if (m_sharedWebsites == null)
+                                {
+                                    m_sharedWebsites = new HashSet<string>();
+                                }
+                                m_sharedWebsites.Clear();
+                                foreach (var site in policies)
+                                {
+                                    m_sharedWebsites.Add(site);
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+            }
+        }
+
+        public static void retrieveActiveWindow(string accounttoken, string userid)
+        {
+            try
+            {
+                string url = String.Format("{0}?shared-active-window={1}&uid={2}", BaseURL, accounttoken, userid);
+                WebRequest req = WebRequest.Create(url);
+                req.Timeout = 20000;
+                using (WebResponse response = req.GetResponse())
+                {
+                    using (Stream stream = response.GetResponseStream())
+                    {
+                        using (StreamReader reader = new StreamReader(stream))
+                        {
+                            string s = reader.ReadToEnd();
+                            log.Debug(s);
+                            Dictionary<string, string> policies =
+                                JsonConvert.DeserializeObject<Dictionary<string, string>>(s);
+
+                            lock (_lockme)
+                            {
+                                if (m_sharedWebsitesEx == null)
+                                {
+                                    m_sharedWebsitesEx = new Dictionary<string, string>();
+                                }
+                                m_sharedWebsitesEx.Clear();
+
+                                policies.ToList().ForEach(x => m_sharedWebsitesEx[x.Key] = x.Value);
+                            }
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+            }
+        }
+
+
+
+
+
+
+        public static void retrieve(string accounttoken, string userid)
+        {
+            retrieveShared(accounttoken, userid);
+            retrieveActiveWindow(accounttoken,userid);
+            
+        }
+
+    }
+}
