@@ -163,7 +163,7 @@ namespace Dorrolia.PolicyScanning
                         //Go through the file Block by Block Contertize the Block until file is read
                         while ((block = sr.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
                         {
-                            String strBuffer = new String(intblockArray);
+                            String strBuffer = new String(intblockArray, 0, block);
                             bool success = false;
 
                             strContent.Append(strBuffer);
@@ -476,7 +476,7 @@ namespace Dorrolia.PolicyScanning
                     //Go through the file Block by Block Contertize the Block until file is read
                     while ((block = FilterReader.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
                     {
-                        String strBuffer = new String(intblockArray);
+                        String strBuffer = new String(intblockArray, 0, block);
                         bool success = false;
 
                         strContent.Append(strBuffer);
@@ -566,7 +566,7 @@ namespace Dorrolia.PolicyScanning
                     //Go through the file Block by Block Contertize the Block until file is read
                     while ((block = sr.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
                     {
-                        String strBuffer = new String(intblockArray);
+                        String strBuffer = new String(intblockArray, 0, block);
                         bool success = false;
 
                         strContent.Append(strBuffer);
