@@ -302,6 +302,7 @@ function FindProxyForURL(url, host)
 
 	    // Wait here until main form is terminated (agent stop)
 	    Application.Run();
+	    ClearShutdownFlag();
 
 	    // Stop Proxy server
 

@@ -1,0 +1,6 @@
+namespace LorreRel
+{
+    public class TcpForwarder
+    {
+    }
+}
