@@ -35,10 +35,6 @@ public class AgentEndToEndTests : IClassFixture<FilterServiceFixture>
                 while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                 {
                     answer.Append(Encoding.ASCII.GetString(buffer, 0, read));
-                    if (request.StartsWith("CONNECT") && answer.ToString().Contains("\r\n\r\n"))
-                    {
-                        break;
-                    }
                 }
             }
             catch (IOException)
@@ -81,6 +77,23 @@ public class AgentEndToEndTests : IClassFixture<FilterServiceFixture>
             Assert.StartsWith("HTTP/1.1 200", allowed);
             Assert.Contains("[\"shared.example\"]", allowed);
             Assert.StartsWith("HTTP/1.1 403", Exchange(port + 1, "CONNECT blocked.example:443 HTTP/1.1\r\nHost: blocked.example:443\r\n\r\n"));
+            string tunnel = Exchange(port + 1, String.Format("CONNECT localhost:{0} HTTP/1.1\r\n\r\nGET /?shared-sites=ACC123 HTTP/1.1\r\nHost: localhost\r\nConnection: close\r\n\r\n", m_service.Port));
+            Assert.StartsWith("HTTP/1.1 200", tunnel);
+            Assert.Contains("[\"shared.example\"]", tunnel);
+            Exchange(port, "GET http://shared.example/ HTTP/1.1\r\nHost: shared.example\r\n\r\n");
+
+            // the reports of the first minute
+            string record = Path.Combine(AgentEnvironment.Root, "record.jsonl");
+            Stopwatch waited = Stopwatch.StartNew();
+            while (!(File.Exists(record) && File.ReadAllText(record).Contains("\"key\":\"logs\"")) && waited.Elapsed.TotalSeconds < 90)
+            {
+                System.Threading.Thread.Sleep(1000);
+            }
+            string reports = File.ReadAllText(record);
+            Assert.Contains("{\\\"Url\\\":\\\"blocked.example\\\",\\\"Filtered\\\":true", reports);
+            Assert.Contains("{\\\"Url\\\":\\\"localhost\\\",\\\"Filtered\\\":false", reports);
+            Assert.DoesNotContain("shared.example\\\",", reports);
+            Assert.Contains("\"key\":\"bandwidth\"", reports);
 
             LocalInfo.RegWriteMachine("shutdown", 1);
             Assert.True(agent.WaitForExit(30000), "the agent did not stop");

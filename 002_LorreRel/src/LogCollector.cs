@@ -70,11 +70,11 @@ namespace LorreRel
                 foregroundLogs = m_foregroundLogs;
                 m_foregroundLogs = new List<LogEntry>();
             }
-            Post("logs", logs);
-            Post("foreground-logs", foregroundLogs);
+            PostLogs("logs", logs);
+            PostLogs("foreground-logs", foregroundLogs);
         }
 
-        private static void Post(string key, List<LogEntry> entries)
+        private static void PostLogs(string key, List<LogEntry> entries)
         {
             foreach (var group in entries.GroupBy(x => new { x.Token, x.UserId }))
             {
