@@ -65,7 +65,7 @@ namespace LorreRel
                 m_times = new Dictionary<string, List<double>>();
             }
             var report = times.ToDictionary(x => x.Key, x => new { Count = x.Value.Count, Mean = x.Value.Average() });
-            LogCollector.Post(String.Format("{0}?apm={1}&uid={2}", LogCollector.BaseURL, token, uid), report);
+            LogCollector.Post(LogCollector.ReportURL("apm", token, uid), report);
         }
     }
 }

@@ -78,7 +78,7 @@ namespace LorreRel
         {
             foreach (var group in entries.GroupBy(x => new { x.Token, x.UserId }))
             {
-                Post(String.Format("{0}?{1}={2}&uid={3}", BaseURL, key, group.Key.Token, group.Key.UserId), group.ToList());
+                Post(ReportURL(key, group.Key.Token, group.Key.UserId), group.ToList());
             }
         }
 
@@ -103,9 +103,9 @@ namespace LorreRel
             }
         }
 
-        private static string ReportURL(string key)
+        public static string ReportURL(string key, string token, string uid)
         {
-            return String.Format("{0}?{1}={2}&uid={3}", BaseURL, key, LocalInfo.DorroliaAccountToken(), LocalInfo.UserIdentifier());
+            return String.Format("{0}?{1}={2}&uid={3}", BaseURL, key, token, uid);
         }
 
         public static void InitBandwidth()
@@ -115,7 +115,7 @@ namespace LorreRel
                 Dictionary<string, ulong> bytes = HttpProxy.TakeBytes();
                 if (bytes.Count > 0)
                 {
-                    Post(ReportURL("bandwidth"), bytes);
+                    Post(ReportURL("bandwidth", LocalInfo.DorroliaAccountToken(), LocalInfo.UserIdentifier()), bytes);
                 }
             }, null, PostInterval, PostInterval);
         }
@@ -127,7 +127,7 @@ namespace LorreRel
                 HashSet<string> remoteIPs = IPtracking.TakeRemoteIPs();
                 if (remoteIPs.Count > 0)
                 {
-                    Post(ReportURL("remote-ips"), remoteIPs);
+                    Post(ReportURL("remote-ips", LocalInfo.DorroliaAccountToken(), LocalInfo.UserIdentifier()), remoteIPs);
                 }
             }, null, PostInterval, PostInterval);
         }
