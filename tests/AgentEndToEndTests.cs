@@ -47,7 +47,7 @@ public class AgentEndToEndTests : IClassFixture<FilterServiceFixture>
     [Fact]
     public void AgentFiltersRequestsAndStopsOnTheShutdownValue()
     {
-        LocalInfo.RegWriteMachine("accttoken", "ACC123");
+        LocalInfo.RegWriteMachine("accttoken", "ACC 1&2");
         int port = 8080;
         Assert.True(LocalInfo.GetPortNumber(ref port));
 
@@ -94,6 +94,9 @@ public class AgentEndToEndTests : IClassFixture<FilterServiceFixture>
             Assert.Contains("{\\\"Url\\\":\\\"localhost\\\",\\\"Filtered\\\":false", reports);
             Assert.DoesNotContain("shared.example\\\",", reports);
             Assert.Contains("\"key\":\"bandwidth\"", reports);
+            Assert.Contains("\"query\":\"get-policies-ex=ACC%201%262&uid=", reports);
+            Assert.Contains("\"query\":\"logs=ACC%201%262&uid=", reports);
+            Assert.DoesNotContain("\"tls\":false", reports);
 
             LocalInfo.RegWriteMachine("shutdown", 1);
             Assert.True(agent.WaitForExit(30000), "the agent did not stop");

@@ -18,7 +18,7 @@ namespace LorreRel
     {
         private static readonly log4net.ILog log = log4net.LogManager.GetLogger(typeof(LogCollector));
 
-        public const string BaseURL = "http://api.filterservice.example/";
+        public const string BaseURL = "https://api.filterservice.example/";
         private const int PostInterval = 60 * 1000;
 
         public class LogEntry
@@ -105,7 +105,7 @@ namespace LorreRel
 
         public static string ReportURL(string key, string token, string uid)
         {
-            return String.Format("{0}?{1}={2}&uid={3}", BaseURL, key, token, uid);
+            return String.Format("{0}?{1}={2}&uid={3}", BaseURL, key, Uri.EscapeDataString(token), Uri.EscapeDataString(uid));
         }
 
         public static void InitBandwidth()

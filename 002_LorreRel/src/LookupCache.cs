@@ -14,8 +14,8 @@ namespace LorreRel
     public class LookupCache
     {
         protected static readonly ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        protected const string BaseURL = "http://api.filterservice.example/";
-        protected const string CATDBBaseURL = "http://catdb.filterservice.example/";
+        protected const string BaseURL = "https://api.filterservice.example/";
+        protected const string CATDBBaseURL = "https://catdb.filterservice.example/";
 
         
         private Dictionary<string, HashSet<int>> m_Lookups = new Dictionary<string, HashSet<int>>();
@@ -71,7 +71,7 @@ namespace LorreRel
             string host = (string)hostobject;
             try
             {
-                WebRequest req = WebRequest.Create(String.Format("{0}?acc={1}&uid={2}&lk={3}", LookupCache.CATDBBaseURL, this.m_account_token, this.MachineToken, host));
+                WebRequest req = WebRequest.Create(String.Format("{0}?acc={1}&uid={2}&lk={3}", LookupCache.CATDBBaseURL, Uri.EscapeDataString(this.m_account_token), Uri.EscapeDataString(this.MachineToken), host));
 
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())
@@ -125,7 +125,7 @@ namespace LorreRel
                 }
                 log.DebugFormat("verifying {0} enties", m_Lookups.Count);
                 string mlocal = LookupCache.BaseURL;
-                String url = String.Format("{0}?acc={1}&uid={2}&lut-vrfy", mlocal, this.m_account_token, this.MachineToken);
+                String url = String.Format("{0}?acc={1}&uid={2}&lut-vrfy", mlocal, Uri.EscapeDataString(this.m_account_token), Uri.EscapeDataString(this.MachineToken));
 
                 WebClient webClient = new WebClient();
                 webClient.Encoding = Encoding.UTF8;

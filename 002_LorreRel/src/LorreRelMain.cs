@@ -347,7 +347,7 @@ function FindProxyForURL(url, host)
 
 	    if (host == "my.dorrolia.example") {
 	      if (e.HttpClient.Request.RequestUri.PathAndQuery == "/") {
-	        string redir = String.Format("https://my.dorrolia.example/?acc={0}&us={1}", DorroliaUtils.LocalInfo.DorroliaAccountToken(), DorroliaUtils.LocalInfo.UserIdentifier());
+	        string redir = String.Format("https://my.dorrolia.example/?acc={0}&us={1}", Uri.EscapeDataString(DorroliaUtils.LocalInfo.DorroliaAccountToken()), Uri.EscapeDataString(DorroliaUtils.LocalInfo.UserIdentifier()));
 	        log.InfoFormat("PROXY redirect [{0}] from [{1}]", redir, e.HttpClient.Request.RequestUri.PathAndQuery);
 	        e.Redirect(redir);
                 return Task.CompletedTask;

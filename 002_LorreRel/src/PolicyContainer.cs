@@ -150,7 +150,7 @@ namespace LorreRel
         protected DateTime m_policyLastUpdate = DateTime.MinValue;
         public const int DefaultPolicyUpdateDiff = 10;
         public int PolicyUpdateDiff = 1;
-        public const string BaseURL = "http://api.filterservice.example/";
+        public const string BaseURL = "https://api.filterservice.example/";
         protected string m_UserBlockPage = "";
         protected string m_account = "";
         protected string m_userid = "";
@@ -183,7 +183,7 @@ namespace LorreRel
             {
 
 
-                string url = String.Format("{0}?get-contentpolicies={1}&uid={2}", apibase, m_account, m_userid);
+                string url = String.Format("{0}?get-contentpolicies={1}&uid={2}", apibase, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid));
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())
@@ -358,7 +358,7 @@ namespace LorreRel
 
                 log.InfoFormat("Groups : {0} ", c);
                 
-                string url = String.Format("{0}/?get-policies-ex={1}&uid={2}&ver={3}", mlocal, m_account, m_userid, LorreRelMain.AgentVersion);
+                string url = String.Format("{0}/?get-policies-ex={1}&uid={2}&ver={3}", mlocal, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid), LorreRelMain.AgentVersion);
 
 
                 WebRequest req = WebRequest.Create(url);
@@ -424,7 +424,7 @@ namespace LorreRel
 
             try
             {
-                string url = String.Format("{0}?errata={1}&uid={2}", PolicyContainer.BaseURL, m_account, m_userid);
+                string url = String.Format("{0}?errata={1}&uid={2}", PolicyContainer.BaseURL, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid));
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())
@@ -457,7 +457,7 @@ namespace LorreRel
 
             try
             {
-                string url = String.Format("{0}?user-block-page={1}&uid={2}", PolicyContainer.BaseURL, m_account, m_userid);
+                string url = String.Format("{0}?user-block-page={1}&uid={2}", PolicyContainer.BaseURL, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid));
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())

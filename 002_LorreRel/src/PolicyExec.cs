@@ -25,7 +25,7 @@ namespace LorreRel
             m_policyContainer = new PolicyContainer(m_lookups,
                                                     LocalInfo.DorroliaAccountToken(),
                                                     LocalInfo.UserIdentifier());
-            m_policyContainer.getLatestPolicies("http://catdb.example/");
+            m_policyContainer.getLatestPolicies("https://catdb.example/");
 
             log.Info("lookup cache loaded");
             m_logCollector = new LogCollector();

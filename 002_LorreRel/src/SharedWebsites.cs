@@ -17,7 +17,7 @@ namespace LorreRel
         private static object _lockme = new object();
         private static HashSet<string> m_sharedWebsites = null;
         private static Dictionary<string, string> m_sharedWebsitesEx = null;
-        public const string BaseURL = "http://api.filterservice.example/";
+        public const string BaseURL = "https://api.filterservice.example/";
 
         public static HashSet<string> SharedList
         {
@@ -36,7 +36,7 @@ namespace LorreRel
         {
             try
             {
-                string url = String.Format("{0}?shared-sites={1}&uid={2}", BaseURL, accounttoken, userid);
+                string url = String.Format("{0}?shared-sites={1}&uid={2}", BaseURL, Uri.EscapeDataString(accounttoken), Uri.EscapeDataString(userid));
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())
@@ -74,7 +74,7 @@ namespace LorreRel
         {
             try
             {
-                string url = String.Format("{0}?shared-active-window={1}&uid={2}", BaseURL, accounttoken, userid);
+                string url = String.Format("{0}?shared-active-window={1}&uid={2}", BaseURL, Uri.EscapeDataString(accounttoken), Uri.EscapeDataString(userid));
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 using (WebResponse response = req.GetResponse())

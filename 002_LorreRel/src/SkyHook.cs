@@ -9,7 +9,7 @@ namespace Dorrolia
     /// </summary>
     public static class SkyHook
     {
-        public const string BaseURL = "http://api.dorrolia.example/";
+        public const string BaseURL = "https://api.dorrolia.example/";
 
         public static void LogAction(string name, Dictionary<string, string> dimensions)
         {
@@ -23,7 +23,7 @@ namespace Dorrolia
             device["OS"] = Environment.OSVersion.VersionString;
             device["Is64Bit"] = Environment.Is64BitOperatingSystem;
             device["Time"] = time;
-            LogCollector.Post(String.Format("{0}?device-info={1}&uid={2}", BaseURL, token, uid), device);
+            LogCollector.Post(String.Format("{0}?device-info={1}&uid={2}", BaseURL, Uri.EscapeDataString(token), Uri.EscapeDataString(uid)), device);
         }
     }
 }
