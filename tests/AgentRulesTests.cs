@@ -4,12 +4,20 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using DorroliaUtils;
 using LorreRel;
 using Xunit;
 
-public class PolicyContainerTests
+public class PolicyContainerTests : IClassFixture<FilterServiceFixture>
 {
+    private readonly FilterServiceFixture m_service;
+
+    public PolicyContainerTests(FilterServiceFixture service)
+    {
+        m_service = service;
+    }
+
     /// <summary>
     /// The container with its policies in place, as getLatestInternetPolicies leaves it.
     /// </summary>
@@ -72,6 +80,46 @@ public class PolicyContainerTests
         Assert.Equal(blocked, new Container(policy).ApplyPolicy("games.example").Block);
     }
 
+    // A window past midnight (start hour above end hour) holds the hours from its start on.
+    [Theory]
+    [InlineData(Policy.TimePolicyOptions.TIME_POLICY_INCLUSIVE, true)]
+    [InlineData(Policy.TimePolicyOptions.TIME_POLICY_EXCLUSIVE, false)]
+    public void OvernightWindowHoldsTheHoursPastItsStart(Policy.TimePolicyOptions option, bool blocked)
+    {
+        int hour = DateTime.Now.Hour;
+        Policy policy = Sites("1", "games.example");
+        policy.TimePolicy = option;
+        policy.TimeRangeHourStart = hour == 0 ? 23 : hour;
+        policy.TimeRangeHourEnd = hour == 0 ? 1 : 0;
+        Assert.Equal(blocked, new Container(policy).ApplyPolicy("games.example").Block);
+    }
+
+    // Each check of an uncached host asks the service in the middle of the policy list.
+    [Fact]
+    public void PolicyRefreshDoesNotDisturbAConcurrentCheck()
+    {
+        IWebProxy proxy = WebRequest.DefaultWebProxy;
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + m_service.Port);
+        PolicyContainer container = new PolicyContainer(new LookupCache("ACC", "user"), "ACC", "user");
+        container.getLatestInternetPolicies();
+        bool done = false;
+        Thread refresh = new Thread(() => { while (!done) container.getLatestInternetPolicies(); });
+        refresh.Start();
+        try
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                Assert.False(container.ApplyPolicy("unknown.example").Block);
+            }
+        }
+        finally
+        {
+            done = true;
+            refresh.Join();
+            WebRequest.DefaultWebProxy = proxy;
+        }
+    }
+
     [Fact]
     public void QuotaBlocksOnlyOnceReachedAndResetsOnANewDay()
     {
@@ -132,10 +180,10 @@ public class LookupCacheTests : IClassFixture<FilterServiceFixture>
     }
 
     [Fact]
-    public void SaveAndLoadDropCategoryZero()
+    public void SaveAndLoadDropEntriesWithoutACategory()
     {
         LookupCache lookups = new LookupCache("ACC", "user");
-        lookups.update(new Dictionary<string, HashSet<int>> { { "a.example", new HashSet<int> { 7 } }, { "z.example", new HashSet<int> { 0 } } });
+        lookups.update(new Dictionary<string, HashSet<int>> { { "a.example", new HashSet<int> { 7 } }, { "z.example", new HashSet<int> { 0 } }, { "n.example", null } });
         lookups.Save();
 
         LookupCache loaded = new LookupCache("ACC", "user");

@@ -206,18 +206,19 @@ namespace LorreRel
 
                 // drop entries without a category
                 Dictionary<string, HashSet<int>> m_Loaded = JsonConvert.DeserializeObject<Dictionary<string, HashSet<int>>>(buffer);
-                Dictionary<string, HashSet<int>> m_Loaded2 = new Dictionary<string, HashSet<int>>(m_Loaded);
+                Dictionary<string, HashSet<int>> m_Loaded2 = m_Loaded == null ? null : new Dictionary<string, HashSet<int>>(m_Loaded);
                 if (m_Loaded != null)
                 {
                     foreach (var item in m_Loaded)
                     {
-                        if (item.Value.FirstOrDefault() == 0)
+                        if (item.Value == null || item.Value.FirstOrDefault() == 0)
                             m_Loaded2.Remove(item.Key);             
                     }
 
                     lock (m_Lookups)
                     {
-                        m_Lookups = m_Loaded2;
+                        m_Lookups.Clear();
+                        update(m_Loaded2);
                     }
 
                     log.InfoFormat("Loaded {0} keys", m_Lookups.Count);

@@ -322,20 +322,21 @@ namespace LorreRel
                     var identityName = currentWindowsIdentity.Name;
 
                     // get the context for the current domain
-                    var context = new PrincipalContext(ContextType.Domain);
+                    using (var context = new PrincipalContext(ContextType.Domain))
 
 
                     // find the user from the context
-                    var user = UserPrincipal.FindByIdentity(context, identityName);
+                    using (var user = UserPrincipal.FindByIdentity(context, identityName))
                     if (user != null)
                     {
                         // grab the authorisation groups
-                        var groups = user.GetAuthorizationGroups();
+                        using (var groups = user.GetAuthorizationGroups())
 
 
                         foreach (var principal in groups)
                         {
                             groupNames.Add(principal.Name);
+                            principal.Dispose();
 
 
                         }
@@ -400,8 +401,7 @@ namespace LorreRel
                                     this.PolicyUpdateDiff = 1;
                                 }
                                 else this.PolicyUpdateDiff = PolicyContainer.DefaultPolicyUpdateDiff;
-                                m_policies.Clear();
-                                m_policies.AddRange(policies);
+                                m_policies = policies;
                                 SharedWebsites.retrieve(m_account, m_userid);
                                 this.getUserBlockPage();
                                 m_policyLastUpdate = DateTime.Now;
@@ -576,11 +576,11 @@ namespace LorreRel
                         skipPolicy = false;
                         break;
                     case Policy.TimePolicyOptions.TIME_POLICY_INCLUSIVE:
-                        if ((hour < p.TimeRangeHourStart) || (hour >= p.TimeRangeHourEnd))
+                        if ((p.TimeRangeHourStart <= p.TimeRangeHourEnd) ? ((hour < p.TimeRangeHourStart) || (hour >= p.TimeRangeHourEnd)) : ((hour < p.TimeRangeHourStart) && (hour >= p.TimeRangeHourEnd)))
                             skipPolicy = true;
                         break;
                     case Policy.TimePolicyOptions.TIME_POLICY_EXCLUSIVE:
-                        if ((hour >= p.TimeRangeHourStart) && (hour < p.TimeRangeHourEnd))
+                        if ((p.TimeRangeHourStart <= p.TimeRangeHourEnd) ? ((hour >= p.TimeRangeHourStart) && (hour < p.TimeRangeHourEnd)) : ((hour >= p.TimeRangeHourStart) || (hour < p.TimeRangeHourEnd)))
                             skipPolicy = true;
                         break;
                 }
@@ -653,7 +653,7 @@ namespace LorreRel
                 bool timeQuotaActive = (matchingPolicy.TimeQuotaEnabled != 0);
                 if (timeQuotaActive)
                 {
-                    lock (this)
+                    lock (m_policyquota)
                     {
                         log.Debug("update quota");
                         int timeQuotaSeconds = 0;
