@@ -152,6 +152,7 @@ function FindProxyForURL(url, host)
               WindowCollector.RequestStop();
 	      AutoStarter.SetAutoStart();
 	     log.Info("Failed to obtain a valid port.");
+	      portMutex.ReleaseMutex();
 	      Environment.Exit(0);
 	    }
 
@@ -341,7 +342,7 @@ function FindProxyForURL(url, host)
 
 	    if (e.HttpClient.Request.RequestUri.HostNameType == UriHostNameType.IPv4 || e.HttpClient.Request.RequestUri.HostNameType == UriHostNameType.IPv6) {
 	     log.InfoFormat("skipping IP {0}", host);
-             HttpProxy.m_counter_requests++;
+             Interlocked.Increment(ref HttpProxy.m_counter_requests);
 	     return Task.CompletedTask;
 	    }
 
@@ -379,7 +380,7 @@ function FindProxyForURL(url, host)
 	      log.ErrorFormat("ProxyServer_BeforeRequest {0} {1}", host, e1);
 	    }
 
-	    HttpProxy.m_counter_requests++;
+	    Interlocked.Increment(ref HttpProxy.m_counter_requests);
 	    return Task.CompletedTask;
         }
 
@@ -389,7 +390,7 @@ function FindProxyForURL(url, host)
 
 	    if (e.HttpClient.Request.RequestUri.HostNameType == UriHostNameType.IPv4 || e.HttpClient.Request.RequestUri.HostNameType == UriHostNameType.IPv6) {
 	     log.InfoFormat("skipping IP {0}", host);
-             HttpProxy.m_counter_requests++;
+             Interlocked.Increment(ref HttpProxy.m_counter_requests);
 	     return Task.CompletedTask;
 	    }
 
@@ -407,7 +408,7 @@ function FindProxyForURL(url, host)
                 e.DenyConnect = true;
             }
 
-	    HttpProxy.m_counter_requests++;
+	    Interlocked.Increment(ref HttpProxy.m_counter_requests);
 
 	    } catch (Exception e1) {
 	    	log.ErrorFormat("ExplicitHTTPSEndPoint_BeforeTunnelConnectRequest {0} {1}", host, e1);
@@ -733,7 +734,7 @@ strexceptions + @"
 	        log.InfoFormat("loopexempt list {0} bytes", response.Length);
 	    }
 	    
-	    	string[] items = response.Split('\r');
+	    	string[] items = response.Split('\r', '\n');
 
 		LoopbackIsolation loopBack = new LoopbackIsolation();
 		foreach (LoopbackIsolation.AppContainer aContainer in loopBack.Apps)
@@ -742,7 +743,7 @@ strexceptions + @"
 		    {
 			string item2 = item.Trim();
 		    
-		        if (aContainer.appContainerName.IndexOf(item2, 0, System.StringComparison.CurrentCultureIgnoreCase) != -1)
+		        if (item2.Length > 0 && aContainer.appContainerName.IndexOf(item2, 0, System.StringComparison.CurrentCultureIgnoreCase) != -1)
 		        {
 		    		log.InfoFormat("loopexempt [{0}] matching [{1}]", aContainer.appContainerName, item2);
 		            aContainer.LoopUtil = true;
