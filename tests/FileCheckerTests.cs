@@ -134,6 +134,24 @@ public class FileCheckerTests : IDisposable
         Assert.Equal(expected, Check(path, pattern));
     }
 
+    // The main part's XML is a full first block, then a short second one; "document>Q" would only
+    // match if the first block's char after the second one's length trailed it.
+    [Fact]
+    public void DocxShortBlockAfterAFullOne()
+    {
+        string prefix = "<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>";
+        string tail = new string('y', 200) + "</w:t></w:r></w:p></w:body></w:document>";
+        char[] first = (prefix + new string('y', 1048576 - prefix.Length)).ToCharArray();
+        first[tail.Length] = 'Q';
+        string path = FilePath("big.docx");
+        using (var doc = WordprocessingDocument.Create(path, WordprocessingDocumentType.Document))
+        using (var writer = new StreamWriter(doc.AddMainDocumentPart().GetStream(), new UTF8Encoding(false)))
+        {
+            writer.Write(new string(first) + tail);
+        }
+        Assert.Equal(2, Check(path, "document>Q"));
+    }
+
     [Theory]
     [InlineData(".zip", true, true)]
     [InlineData(".zip", false, false)]
