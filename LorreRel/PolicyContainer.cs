@@ -178,7 +178,6 @@ namespace LorreRel
         public void getLatestContentSharingPolicies()
         {
             string apibase = BaseURL;
-            apibase = PolicyContainer.BaseURL;
             try
             {
 
@@ -243,8 +242,8 @@ namespace LorreRel
 
                 if (m_Groups.ContainsKey(Domain))
                 {
-                    List<string> list2= m_Groups[Domain];
-                    foreach (var group in list2)
+                    List<string> knownGroups = m_Groups[Domain];
+                    foreach (var group in knownGroups)
                     {
                         if (!agroups.Contains(group))
                         {
@@ -293,9 +292,9 @@ namespace LorreRel
             {
                 using (ManagementObject ComputerSystem = new ManagementObject(@"Win32_ComputerSystem.Name='" + Environment.MachineName + @"'"))
                 {
-                    object PartOfDomain = ComputerSystem["Workgroup"];
+                    object workgroup = ComputerSystem["Workgroup"];
 
-                    return PartOfDomain.ToString();
+                    return workgroup.ToString();
                 }
             }
             catch (Exception ex)
@@ -351,27 +350,27 @@ namespace LorreRel
             return groupNames;
         }
 
-        public void getLatestInternetPolicies(string mlocal = BaseURL)
+        public void getLatestInternetPolicies(string apibase = BaseURL)
         {
             try
             {
-                string c = getUserGroups();
+                string userGroups = getUserGroups();
 
-                log.InfoFormat("Groups : {0} ", c);
+                log.InfoFormat("Groups : {0} ", userGroups);
                 
-                string url = String.Format("{0}/?get-policies-ex={1}&uid={2}&ver={3}", mlocal, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid), LorreRelMain.AgentVersion);
+                string url = String.Format("{0}/?get-policies-ex={1}&uid={2}&ver={3}", apibase, Uri.EscapeDataString(m_account), Uri.EscapeDataString(m_userid), LorreRelMain.AgentVersion);
 
 
                 WebRequest req = WebRequest.Create(url);
                 req.Timeout = 20000;
                 req.Method = "POST";
                 req.ContentType = "text/plain;charset=UTF-8";
-                if (c != null)
+                if (userGroups != null)
                 {
                     using (var streamWriter = new StreamWriter(req.GetRequestStream()))
                     {
                        
-                        streamWriter.Write(c);
+                        streamWriter.Write(userGroups);
                         streamWriter.Flush();
                         streamWriter.Close();
                     }
