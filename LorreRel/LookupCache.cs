@@ -29,7 +29,7 @@ namespace LorreRel
         }
 
         public string MachineToken { get { return m_machine_token; } set { m_machine_token = value; } }
-        public HashSet<int> Lookup(string host, bool asycn = false)
+        public HashSet<int> Lookup(string host, bool resolveAsync = false)
         {
             HashSet<int> ret = new HashSet<int>();
 
@@ -46,7 +46,7 @@ namespace LorreRel
                 }
             }
 
-            if (asycn)
+            if (resolveAsync)
             {
                 log.DebugFormat("[Lookup] QueueUserWorkItem by proxy {0}", host);
                 ThreadPool.QueueUserWorkItem(new WaitCallback(this.ResolveByProxy), host);
@@ -124,8 +124,7 @@ namespace LorreRel
                     }
                 }
                 log.DebugFormat("verifying {0} enties", m_Lookups.Count);
-                string mlocal = LookupCache.BaseURL;
-                String url = String.Format("{0}?acc={1}&uid={2}&lut-vrfy", mlocal, Uri.EscapeDataString(this.m_account_token), Uri.EscapeDataString(this.MachineToken));
+                String url = String.Format("{0}?acc={1}&uid={2}&lut-vrfy", LookupCache.BaseURL, Uri.EscapeDataString(this.m_account_token), Uri.EscapeDataString(this.MachineToken));
 
                 WebClient webClient = new WebClient();
                 webClient.Encoding = Encoding.UTF8;
@@ -199,26 +198,26 @@ namespace LorreRel
                 }
 
 
-                using (TextReader tw = new StreamReader(filename))
+                using (TextReader reader = new StreamReader(filename))
                 {
-                    buffer = tw.ReadToEnd();
+                    buffer = reader.ReadToEnd();
                 }
 
                 // drop entries without a category
-                Dictionary<string, HashSet<int>> m_Loaded = JsonConvert.DeserializeObject<Dictionary<string, HashSet<int>>>(buffer);
-                Dictionary<string, HashSet<int>> m_Loaded2 = m_Loaded == null ? null : new Dictionary<string, HashSet<int>>(m_Loaded);
-                if (m_Loaded != null)
+                Dictionary<string, HashSet<int>> loaded = JsonConvert.DeserializeObject<Dictionary<string, HashSet<int>>>(buffer);
+                Dictionary<string, HashSet<int>> withCategories = loaded == null ? null : new Dictionary<string, HashSet<int>>(loaded);
+                if (loaded != null)
                 {
-                    foreach (var item in m_Loaded)
+                    foreach (var item in loaded)
                     {
                         if (item.Value == null || item.Value.FirstOrDefault() == 0)
-                            m_Loaded2.Remove(item.Key);             
+                            withCategories.Remove(item.Key);             
                     }
 
                     lock (m_Lookups)
                     {
                         m_Lookups.Clear();
-                        update(m_Loaded2);
+                        update(withCategories);
                     }
 
                     log.InfoFormat("Loaded {0} keys", m_Lookups.Count);
