@@ -16,7 +16,7 @@ namespace LorreRel
 
         private static object _lockme = new object();
         private static HashSet<string> m_sharedWebsites = null;
-        private static Dictionary<string, string> m_sharedWebsitesEx = null;
+        private static Dictionary<string, string> m_activeWindowList = null;
         public const string BaseURL = "https://api.filterservice.example/";
 
         public static HashSet<string> SharedList
@@ -27,8 +27,8 @@ namespace LorreRel
 
         public static Dictionary<string, string> ActiveWindowList
         {
-            get { return m_sharedWebsitesEx; }
-            set { m_sharedWebsitesEx = value; }
+            get { return m_activeWindowList; }
+            set { m_activeWindowList = value; }
         }
 
         public static void retrieveShared(string accounttoken, string userid)
@@ -47,7 +47,7 @@ namespace LorreRel
                         {
                             string s = reader.ReadToEnd();
                             log.Debug(s);
-                            HashSet<string> policies = JsonConvert.DeserializeObject<HashSet<string>>(s);
+                            HashSet<string> sites = JsonConvert.DeserializeObject<HashSet<string>>(s);
                             lock (_lockme)
                             {
                                 if (m_sharedWebsites == null)
@@ -55,7 +55,7 @@ namespace LorreRel
                                     m_sharedWebsites = new HashSet<string>();
                                 }
                                 m_sharedWebsites.Clear();
-                                foreach (var site in policies)
+                                foreach (var site in sites)
                                 {
                                     m_sharedWebsites.Add(site);
                                 }
@@ -85,18 +85,18 @@ namespace LorreRel
                         {
                             string s = reader.ReadToEnd();
                             log.Debug(s);
-                            Dictionary<string, string> policies =
+                            Dictionary<string, string> activeWindows =
                                 JsonConvert.DeserializeObject<Dictionary<string, string>>(s);
 
                             lock (_lockme)
                             {
-                                if (m_sharedWebsitesEx == null)
+                                if (m_activeWindowList == null)
                                 {
-                                    m_sharedWebsitesEx = new Dictionary<string, string>();
+                                    m_activeWindowList = new Dictionary<string, string>();
                                 }
-                                m_sharedWebsitesEx.Clear();
+                                m_activeWindowList.Clear();
 
-                                policies.ToList().ForEach(x => m_sharedWebsitesEx[x.Key] = x.Value);
+                                activeWindows.ToList().ForEach(x => m_activeWindowList[x.Key] = x.Value);
                             }
                         }
                     }
