@@ -449,8 +449,6 @@ function FindProxyForURL(url, host)
 	    e.DataReceived += E_DataReceived;
 	    e.DataSent += E_DataSent;
 
-            string host = e.HttpClient.Request.RequestUri.Host;
-
             return Task.CompletedTask;
         }
         
@@ -762,8 +760,6 @@ strexceptions + @"
 	
 	private static Task ProxyServer_AfterResponse(object sender, SessionEventArgs e)
 	{
-		string host = e.HttpClient.Request.RequestUri.Host;
-
 		return Task.CompletedTask;
 	}
 
