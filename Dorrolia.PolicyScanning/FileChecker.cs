@@ -156,14 +156,14 @@ namespace Dorrolia.PolicyScanning
                         // scan, so the builder holds about one block plus the carry at any time.
                         int intBlockNum = 1048576;
                         int intReadBlockNum = intBlockNum;
-                        char[] intblockArray = new char[intReadBlockNum];
+                        char[] charBlockArray = new char[intReadBlockNum];
 
 
                         StringBuilder strContent = new StringBuilder();
                         //Go through the file Block by Block Contertize the Block until file is read
-                        while ((block = sr.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
+                        while ((block = sr.ReadBlock(charBlockArray, 0, intReadBlockNum)) > 0)
                         {
-                            String strBuffer = new String(intblockArray, 0, block);
+                            String strBuffer = new String(charBlockArray, 0, block);
                             bool success = false;
 
                             strContent.Append(strBuffer);
@@ -468,15 +468,15 @@ namespace Dorrolia.PolicyScanning
                     int block = 0;
                     int intBlockNum = 1048576;
                     int intReadBlockNum = intBlockNum;
-                    char[] intblockArray = new char[intReadBlockNum];
+                    char[] charBlockArray = new char[intReadBlockNum];
 
 
                     StringBuilder strContent = new StringBuilder();
 
                     //Go through the file Block by Block Contertize the Block until file is read
-                    while ((block = FilterReader.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
+                    while ((block = FilterReader.ReadBlock(charBlockArray, 0, intReadBlockNum)) > 0)
                     {
-                        String strBuffer = new String(intblockArray, 0, block);
+                        String strBuffer = new String(charBlockArray, 0, block);
                         bool success = false;
 
                         strContent.Append(strBuffer);
@@ -559,14 +559,14 @@ namespace Dorrolia.PolicyScanning
                     int block = 0;
                     int intBlockNum = 1048576;
                     int intReadBlockNum = intBlockNum;
-                    char[] intblockArray = new char[intReadBlockNum];
+                    char[] charBlockArray = new char[intReadBlockNum];
 
 
                     StringBuilder strContent = new StringBuilder();
                     //Go through the file Block by Block Contertize the Block until file is read
-                    while ((block = sr.ReadBlock(intblockArray, 0, intReadBlockNum)) > 0)
+                    while ((block = sr.ReadBlock(charBlockArray, 0, intReadBlockNum)) > 0)
                     {
-                        String strBuffer = new String(intblockArray, 0, block);
+                        String strBuffer = new String(charBlockArray, 0, block);
                         bool success = false;
 
                         strContent.Append(strBuffer);
